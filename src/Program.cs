@@ -1,0 +1,35 @@
+using System;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace QuariRia {
+    internal static class Program {
+        public const string Server = "wss://desk.example/independent/ws";
+
+        [STAThread]
+        private static int Main(string[] args) {
+            // Test modes return before the single-instance check, so they can run while the window
+            // is open.
+            if (args.Length > 0 && args[0] == "--self-test") return Checks.SelfTest();
+            if (args.Length > 0 && args[0] == "--protocol-test") return Checks.ProtocolTest(args.Length > 1 ? args[1] : Server).GetAwaiter().GetResult();
+            if (args.Length > 1 && args[0] == "--render-preview") return Checks.Render(args[1]);
+            bool first;
+            // The mutex stays held until Run returns; a second copy sees first as false and exits
+            // with 1.
+            using (var mutex = new Mutex(false, @"Local\QuariRiaIndependent", out first)) {
+                if (!first) { MessageBox.Show("zentalio‌دسک مستقل از قبل باز است."); return 1; }
+                Desktop.SetProcessDPIAware();
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+                try {
+                    Typography.Verify();
+                    // Saving right after loading writes the settings file back at once in its
+                    // current form.
+                    var settings = Settings.Load(); settings.Save();
+                    Application.Run(new MainWindow(settings, true));
+                } catch (Exception ex) { MessageBox.Show("شروع برنامه ممکن نشد.\n" + ex.Message, "QuariRia"); return 1; }
+            }
+            return 0;
+        }
+    }
+}
