@@ -92,7 +92,7 @@ internal sealed class MainWindow:Form
         current.Closed+=()=>{ended.TrySetResult(true);Ui(()=>{if(ReferenceEquals(client,current)){Cleanup();connect.Enabled=false;identity.Clear();temporary.Clear();status.Text="ارتباط قطع شد؛ تلاش برای اتصال مجدد…";}});};
         // The loop only stays here until the connection closes. A failed Connect lands in catch,
         // and the finally always disposes this attempt's client before the next pass.
-        try{status.Text="در حال اتصال به سرور مستقل…";await current.Connect(new Uri("wss://desk.maker.example/independent/ws"),settings.Device,Environment.MachineName);lastMessage=DateTime.UtcNow;await ended.Task;}catch(Exception){if(!closing){Cleanup();status.Text="سرور در دسترس نیست؛ تلاش مجدد…";}}finally{current.Dispose();}
+        try{status.Text="در حال اتصال به سرور مستقل…";await current.Connect(new Uri(Program.Server),settings.Device,Environment.MachineName);lastMessage=DateTime.UtcNow;await ended.Task;}catch(Exception){if(!closing){Cleanup();status.Text="سرور در دسترس نیست؛ تلاش مجدد…";}}finally{current.Dispose();}
         if(closing)break;
         try{await Task.Delay(4000,shutdown.Token);}catch(OperationCanceledException){break;}}}
     /// <summary>

@@ -13,6 +13,7 @@ namespace QuariRia {
         private static int Codepoint(string name) {
             switch (name) {
                 case "close": return 0xE16A; case "minimize": return 0xE3E8; case "maximize": return 0xE1AE;
+                case "restore": return 0xE1AF;
                 case "home": return 0xE318; case "link": return 0xE380; case "book": return 0xE3DD;
                 case "swap": return 0xE625; case "settings": return 0xE57F; case "sun": return 0xE10B;
                 case "moon": return 0xE108; case "grid": return 0xE6B6; case "list": return 0xE6B5;

@@ -4,7 +4,8 @@ using System.Windows.Forms;
 
 namespace QuariRia {
     internal static class Program {
-        public const string Server = "wss://desk.example/independent/ws";
+        // QUARIRIA_SERVER points the program at another relay, such as a local one on loopback.
+        public static readonly string Server = Environment.GetEnvironmentVariable("QUARIRIA_SERVER") ?? "wss://desk.example/independent/ws";
 
         [STAThread]
         private static int Main(string[] args) {
