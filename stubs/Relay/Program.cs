@@ -23,18 +23,18 @@ while (true)
 
 sealed class Peer(WebSocket socket)
 {
-    public readonly WebSocket Socket = socket;
-    public readonly Channel<(byte[] Data, WebSocketMessageType Type)> Outbox = Channel.CreateUnbounded<(byte[], WebSocketMessageType)>();
-    public readonly List<DateTime> Failures = [];
-    public string Id = "", Name = "", Secret = "", Key = "", Role = "";
-    public bool Enabled;
-    public Peer? Partner;
+    internal readonly WebSocket Socket = socket;
+    internal readonly Channel<(byte[] Data, WebSocketMessageType Type)> Outbox = Channel.CreateUnbounded<(byte[], WebSocketMessageType)>();
+    internal readonly List<DateTime> Failures = [];
+    internal string Id = "", Name = "", Secret = "", Key = "", Role = "";
+    internal bool Enabled;
+    internal Peer? Partner;
 
-    public void Post(JsonObject message) => Outbox.Writer.TryWrite((Encoding.UTF8.GetBytes(message.ToJsonString()), WebSocketMessageType.Text));
+    internal void Post(JsonObject message) => Outbox.Writer.TryWrite((Encoding.UTF8.GetBytes(message.ToJsonString()), WebSocketMessageType.Text));
 
-    public void Post(byte[] frame) => Outbox.Writer.TryWrite((frame, WebSocketMessageType.Binary));
+    internal void Post(byte[] frame) => Outbox.Writer.TryWrite((frame, WebSocketMessageType.Binary));
 
-    public async Task Write()
+    internal async Task Write()
     {
         try
         {
@@ -51,7 +51,7 @@ sealed class Relay
     private readonly Dictionary<string, Peer> online = [];
     private readonly Dictionary<string, (Peer Viewer, Peer Host)> requests = [];
 
-    public async Task Serve(HttpListenerContext context)
+    internal async Task Serve(HttpListenerContext context)
     {
         if (context.Request.Url!.AbsolutePath != "/independent/ws" || !context.Request.IsWebSocketRequest)
         {
@@ -162,7 +162,7 @@ sealed class Relay
 
     private void Answer(Peer host, string request, bool accept, bool control)
     {
-        if (!requests.TryGetValue(request, out var pair) || pair.Host != host)
+        if (!requests.TryGetValue(request, out (Peer Viewer, Peer Host) pair) || pair.Host != host)
         {
             Error(host, "unavailable");
             return;
@@ -197,10 +197,10 @@ sealed class Relay
     /// </summary>
     private void End(Peer peer)
     {
-        foreach (var (request, pair) in requests.Where(entry => entry.Value.Viewer == peer || entry.Value.Host == peer).ToList())
+        foreach (KeyValuePair<string, (Peer Viewer, Peer Host)> entry in requests.Where(entry => entry.Value.Viewer == peer || entry.Value.Host == peer).ToList())
         {
-            requests.Remove(request);
-            if (pair.Host == peer) Error(pair.Viewer, "unavailable");
+            requests.Remove(entry.Key);
+            if (entry.Value.Host == peer) Error(entry.Value.Viewer, "unavailable");
         }
         if (peer.Partner == null) return;
         foreach (Peer side in new[] { peer, peer.Partner })
