@@ -95,7 +95,8 @@ namespace QuariRia
                     break;
                 case "button":
                     string button = Data.Text(packet, "button");
-                    Send(Pointer(packet, MouseMove | (down ? ButtonDown(button) : ButtonDown(button) * 2)));
+                    uint flag = ButtonDown(button);
+                    Send(Pointer(packet, MouseMove | (down ? flag : flag * 2)));
                     if (down) HeldButtons.Add(button); else HeldButtons.Remove(button);
                     break;
                 case "wheel":
