@@ -17,6 +17,7 @@ namespace QuariRia
                 {
                     foreach (bool light in new[] { false, true })
                     {
+                        window.PreviewPage(0);
                         window.PreviewTheme(light);
                         window.VerifyShellLayout();
                         window.VerifyRecentViews();
