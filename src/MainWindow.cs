@@ -485,7 +485,7 @@ internal sealed class MainWindow:Form
             // after 10 s. Closing the form cancels it through the linked token.
             var handler=new HttpClientHandler{AllowAutoRedirect=false};
             using var http=new HttpClient(handler);timeout.CancelAfter(TimeSpan.FromSeconds(10));http.MaxResponseContentBufferSize=8192;
-            using var response=await http.GetAsync("https://desk.maker.example/downloads/windows-latest.json",timeout.Token);response.EnsureSuccessStatusCode();
+            using var response=await http.GetAsync(Program.Updates,timeout.Token);response.EnsureSuccessStatusCode();
             var info=UpdateInfo.Parse(await response.Content.ReadAsStringAsync());
             if(closing)return;
             string current=Application.ProductVersion;

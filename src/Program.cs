@@ -6,6 +6,8 @@ namespace QuariRia {
     internal static class Program {
         // QUARIRIA_SERVER points the program at another relay, such as a local one on loopback.
         public static readonly string Server = Environment.GetEnvironmentVariable("QUARIRIA_SERVER") ?? "wss://desk.example/independent/ws";
+        // QUARIRIA_UPDATES points the update check at another server, such as the relay stand-in.
+        public static readonly string Updates = Environment.GetEnvironmentVariable("QUARIRIA_UPDATES") ?? "https://desk.maker.example/downloads/windows-latest.json";
 
         [STAThread]
         private static int Main(string[] args) {

@@ -1,7 +1,9 @@
 // Stand-in for QuariRia Independent's relay server, which can't be had here. It serves the
 // client's WebSocket messages on 127.0.0.1, on the port given as its argument, at
 // ws://127.0.0.1:PORT/independent/ws: registration, access keys, connection requests, sessions,
-// input and screen frames, as the client's code sends and reads them.
+// input and screen frames, as the client's code sends and reads them. Given a version as its
+// second argument, it also publishes that version for the update check at
+// http://127.0.0.1:PORT/downloads/windows-latest.json, and answers 404 there without one.
 using System.Net;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
@@ -14,7 +16,7 @@ HttpListener listener = new();
 listener.Prefixes.Add($"http://127.0.0.1:{port}/");
 listener.Start();
 Console.WriteLine($"Relay listening on ws://127.0.0.1:{port}/independent/ws");
-Relay relay = new();
+Relay relay = new(args.Length > 1 ? args[1] : null);
 while (true)
 {
     HttpListenerContext context = await listener.GetContextAsync();
@@ -44,7 +46,7 @@ sealed class Peer(WebSocket socket)
     }
 }
 
-sealed class Relay
+sealed class Relay(string? version)
 {
     private readonly object gate = new();
     private readonly Dictionary<string, string> ids = [];
@@ -53,6 +55,14 @@ sealed class Relay
 
     internal async Task Serve(HttpListenerContext context)
     {
+        if (context.Request.Url!.AbsolutePath == "/downloads/windows-latest.json" && version != null)
+        {
+            byte[] body = Encoding.UTF8.GetBytes(new JsonObject { ["version"] = version }.ToJsonString());
+            context.Response.ContentType = "application/json";
+            await context.Response.OutputStream.WriteAsync(body);
+            context.Response.Close();
+            return;
+        }
         if (context.Request.Url!.AbsolutePath != "/independent/ws" || !context.Request.IsWebSocketRequest)
         {
             context.Response.StatusCode = 404;
