@@ -119,7 +119,7 @@ internal sealed class MainWindow:Form
         // Any live session is ended first. Every enable generates a new 16-byte random key, so
         // toggling off and on rotates the permanent password, as the warning on the access page
         // tells users.
-        Cleanup();settings.Unattended=enabling;settings.AccessKey=enabling?Data.RandomHex(16):"";
+        await StopRemote();settings.Unattended=enabling;settings.AccessKey=enabling?Data.RandomHex(16):"";
         // If saving fails, the feature is forced off in memory too, so the running state never
         // advertises a key that did not persist.
         try{settings.Save();}catch(Exception){settings.Unattended=false;settings.AccessKey="";status.Text="ذخیرهٔ امن تنظیمات ممکن نشد؛ دسترسی دائمی غیرفعال است.";}
