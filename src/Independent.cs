@@ -103,8 +103,8 @@ namespace QuariRia
             // The file can be decrypted only under the same Windows user profile, using the same
             // entropy. Unprotect throws on another account or on a changed file, and Load does not
             // catch that.
-            byte[] encrypted = ProtectedData.Unprotect(File.ReadAllBytes(path), Entropy, DataProtectionScope.CurrentUser);
-            Dictionary<string, object> packet = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(encrypted));
+            byte[] decrypted = ProtectedData.Unprotect(File.ReadAllBytes(path), Entropy, DataProtectionScope.CurrentUser);
+            Dictionary<string, object> packet = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(decrypted));
             Settings result = new Settings { Device = Data.Text(packet, "device"), Unattended = Data.Flag(packet, "unattended"), AccessKey = Data.Text(packet, "key") };
             result.Light = Data.Flag(packet, "light");
             object saved;
