@@ -324,7 +324,7 @@ namespace QuariRia
             Text = "رهیار — درخواست اتصال"; Icon=icon; ClientSize = new Size(286, 480); Font=BrandFont.Get(14, false); BackColor=light ? Color.White : Color.FromArgb(24, 25, 29); ForeColor=SessionStyle.Ink(light); FormBorderStyle=FormBorderStyle.None; StartPosition = FormStartPosition.CenterParent;
             // Line breaks are removed so a name supplied by the peer cannot spread over several
             // lines in the single-line labels.
-            string localName = string.IsNullOrWhiteSpace(peerName) ? "دستگاه مقصد" : peerName.Replace("\r", "").Replace("\n", "");
+            string requesterName = string.IsNullOrWhiteSpace(peerName) ? "دستگاه مقصد" : peerName.Replace("\r", "").Replace("\n", "");
 
             Panel titleBar = new Panel { Bounds = new Rectangle(0,0,286,29), BackColor = SessionStyle.Secondary(light)};
             Controls.Add(titleBar);
@@ -342,7 +342,7 @@ namespace QuariRia
             titleBar.Controls.Add(title);
             PictureBox logo = new PictureBox { Image=icon.ToBitmap(), SizeMode=PictureBoxSizeMode.Zoom, Bounds=new Rectangle(248,4,20,20) };
             titleBar.Controls.Add(logo);
-            Label windowTitle = SessionStyle.Label(localName, new Rectangle(88,0,54,28), light, 12);
+            Label windowTitle = SessionStyle.Label(requesterName, new Rectangle(88,0,54,28), light, 12);
             windowTitle.BackColor = BackColor; windowTitle.AutoEllipsis = true;
             titleBar.Controls.Add(windowTitle);
             FormClosed += delegate { logo.Image.Dispose(); hints.Dispose(); };
@@ -351,13 +351,13 @@ namespace QuariRia
             Controls.Add(red);
             MelvazaPanel badge = new MelvazaPanel { Bounds = new Rectangle(172,10,72,70), Radius = 15, BackColor = Color.FromArgb(0,77,80), Line=Color.FromArgb(0, 77, 80), Padding=new Padding(9) };
             red.Controls.Add(badge);
-            // The badge shows the first character of localName. The line above guarantees at least
+            // The badge shows the first character of requesterName. The line above guarantees at least
             // one character only when peerName is null or whitespace. A peerName made only of line
             // breaks becomes "" here, and Substring then throws.
-            Label initial = SessionStyle.Label(localName.Substring(0,1).ToUpperInvariant(), Rectangle.Empty, false, 35);
+            Label initial = SessionStyle.Label(requesterName.Substring(0,1).ToUpperInvariant(), Rectangle.Empty, false, 35);
             initial.Font=new Font("Segoe UI",35,FontStyle.Bold,GraphicsUnit.Pixel); initial.Dock=DockStyle.Fill; initial.BackColor=badge.BackColor; initial.TextAlign=ContentAlignment.MiddleCenter;
             badge.Controls.Add(initial);
-            Label requester = SessionStyle.Label(localName, new Rectangle(10,7,154,28), false, 18);
+            Label requester = SessionStyle.Label(requesterName, new Rectangle(10,7,154,28), false, 18);
             requester.BackColor=red.BackColor; requester.AutoEllipsis=true; red.Controls.Add(requester);
             Label remote = SessionStyle.Label(peer, new Rectangle(10,34,154,22), false, 13);
             remote.RightToLeft=RightToLeft.No; remote.TextAlign=ContentAlignment.MiddleRight; remote.BackColor=red.BackColor; red.Controls.Add(remote);
@@ -418,12 +418,12 @@ namespace QuariRia
             PictureBox logo=new PictureBox{Image=icon.ToBitmap(),SizeMode=PictureBoxSizeMode.Zoom,Bounds=new Rectangle(267,6,22,22)}; titleBar.Controls.Add(logo); FormClosed+=delegate{logo.Image.Dispose();};
             MelvazaPanel red=new MelvazaPanel{Bounds=new Rectangle(14,50,272,94),Radius=10,BackColor=Color.FromArgb(229,39,4),Line=Color.FromArgb(229,39,4)}; Controls.Add(red);
             MelvazaPanel badge=new MelvazaPanel{Bounds=new Rectangle(188,12,70,70),Radius=15,BackColor=Color.FromArgb(0,77,80),Line=Color.FromArgb(0,77,80)}; red.Controls.Add(badge);
-            Label b=SessionStyle.Label("M", new Rectangle(0,0,70,70),false,35); b.BackColor=badge.BackColor; b.TextAlign=ContentAlignment.MiddleCenter; badge.Controls.Add(b);
+            Label initial=SessionStyle.Label("M", new Rectangle(0,0,70,70),false,35); initial.BackColor=badge.BackColor; initial.TextAlign=ContentAlignment.MiddleCenter; badge.Controls.Add(initial);
             Label user=SessionStyle.Label("سیستم متصل",new Rectangle(10,10,170,28),false,19,true); user.BackColor=red.BackColor; red.Controls.Add(user);
             Label remote=SessionStyle.Label(peer,new Rectangle(10,40,170,26),false,18); remote.RightToLeft=RightToLeft.No; remote.TextAlign=ContentAlignment.MiddleRight; remote.BackColor=red.BackColor; red.Controls.Add(remote);
             Label active=SessionStyle.Label("اشتراک‌گذاری فعال",new Rectangle(10,66,170,22),false,14); active.BackColor=red.BackColor; red.Controls.Add(active);
             MelvazaPanel grid=new MelvazaPanel{Bounds=new Rectangle(14,158,272,160),Radius=10,BackColor=SessionStyle.Secondary(light),Line=light?Color.Gainsboro:Color.FromArgb(58,58,58)}; Controls.Add(grid);
-            Label title2=SessionStyle.Label("دسترسی‌ها",new Rectangle(12,3,248,28),light,16,true); title2.TextAlign=ContentAlignment.MiddleCenter; title2.BackColor=grid.BackColor; grid.Controls.Add(title2);
+            Label accessTitle=SessionStyle.Label("دسترسی‌ها",new Rectangle(12,3,248,28),light,16,true); accessTitle.TextAlign=ContentAlignment.MiddleCenter; accessTitle.BackColor=grid.BackColor; grid.Controls.Add(accessTitle);
             ToolTip hints=new ToolTip(); FormClosed+=delegate{hints.Dispose();};
             string[] icons={"file","audio","clipboard","keyboard","privacy","block","video","restart"}; string[] labels={"انتقال فایل","صدا","کلیپ‌بورد","کنترل ماوس و صفحه‌کلید","حریم خصوصی","مسدود کردن ورودی میزبان","ضبط نشست","راه‌اندازی مجدد"};
             // allowed is the local toggle state. It starts from granted and is captured by the
