@@ -28,7 +28,7 @@ internal sealed class MainWindow:Form
     ViewerWindow? viewer;Form? sharing,prompt;
     bool light;int page;Panel topbar=null!,rail=null!,content=null!,accessPage=null!;MelvazaPanel card=null!,idCard=null!,inputCard=null!,notice=null!;
     Label heading=null!,subtitle=null!,recentHeading=null!,countLabel=null!,emptyText=null!,emptyIcon=null!,version=null!,noticeText=null!;
-    MelvazaPanel countBadge=null!,searchCard=null!;MelvazaButton gridView=null!,listView=null!;TextBox recentSearch=null!;bool listMode;Button theme=null!;
+    MelvazaPanel countBadge=null!,searchCard=null!;MelvazaButton gridView=null!,listView=null!;TextBox recentSearch=null!;bool listMode;MelvazaButton theme=null!;
     readonly List<MelvazaButton> navigation=[];readonly List<string> recentIds=[];FlowLayoutPanel recentCards=null!;
     MelvazaButton updateButton=null!;Label updateStatus=null!;readonly System.Windows.Forms.Timer updateTimer=new(){Interval=21_600_000};
     UpdateInfo? availableUpdate;bool checkingUpdate;
@@ -400,7 +400,7 @@ internal sealed class MainWindow:Form
             if((string)c.Tag!=null&&(string)c.Tag=="line")c.BackColor=Line;}
         for(int i=0;i<navigation.Count;i++){navigation[i].BackColor=i==page?Brand:Secondary;navigation[i].ForeColor=i==page?Color.White:Ink;}
         updateButton.BackColor=updateButton.Accent?Brand:Secondary;updateButton.ForeColor=updateButton.Accent?Color.White:Ink;
-        theme.Text=light?"تم تیره":"تم روشن";((MelvazaButton)theme).IconGlyph=light?"moon":"sun";theme.ForeColor=Ink;((MelvazaButton)theme).IconSize=22;theme.AccessibleName=theme.Text;theme.Invalidate();version.ForeColor=Brand;subtitle.ForeColor=Brand;
+        theme.Text=light?"تم تیره":"تم روشن";theme.IconGlyph=light?"moon":"sun";theme.ForeColor=Ink;theme.IconSize=22;theme.AccessibleName=theme.Text;theme.Invalidate();version.ForeColor=Brand;subtitle.ForeColor=Brand;
         idCard.BackColor=Secondary;identity.ForeColor=Brand;identity.BackColor=Secondary;foreach(Control c in idCard.Controls){c.BackColor=Secondary;c.ForeColor=Brand;}target.BackColor=Surface;countBadge.BackColor=countLabel.BackColor=Secondary;recentSearch.BackColor=Surface;gridView.BackColor=listMode?Surface:Secondary;listView.BackColor=listMode?Secondary:Surface;gridView.ForeColor=listMode?Ink:Brand;listView.ForeColor=listMode?Brand:Ink;inputCard.Line=target.Focused?Brand:Line;
         notice.BackColor=light?Color.FromArgb(255,244,239):Color.FromArgb(60,27,19);notice.Line=Brand;noticeText.BackColor=notice.BackColor;emptyText.ForeColor=emptyIcon.ForeColor=light?Color.DimGray:Color.Silver;status.ForeColor=Ink;Invalidate(true);
     }
@@ -488,8 +488,7 @@ internal sealed class MainWindow:Form
             using var response=await http.GetAsync(Program.Updates,timeout.Token);response.EnsureSuccessStatusCode();
             var info=UpdateInfo.Parse(await response.Content.ReadAsStringAsync());
             if(closing)return;
-            string current=Application.ProductVersion;
-            if(info.IsNewer(Version.Parse(current)))
+            if(info.IsNewer(Version.Parse(Application.ProductVersion)))
             {
                 availableUpdate=info;updateButton.Text="دریافت نسخهٔ "+info.Version.ToString(4);updateButton.Accent=true;updateButton.Invalidate();updateStatus.Text="نسخهٔ جدید آماده است؛ برای به‌روزرسانی کلیک کنید.";if(manual)OpenUpdate();
             }
