@@ -205,7 +205,7 @@ internal sealed class MainWindow:Form
         }
         catch(Exception){Cleanup();if(client!=null)client.Dispose();status.Text="نشست به‌علت خطای ارتباط متوقف شد.";}
     }
-    DialogResult Consent(string peer,string name){using var panel=new ConsentWindow(peer,light,Icon,name);prompt=panel;try{return panel.ShowDialog(this);}finally{prompt=null;}}
+    DialogResult Consent(string peer,string name){using var dialog=new ConsentWindow(peer,light,Icon,name);prompt=dialog;try{return dialog.ShowDialog(this);}finally{prompt=null;}}
     /// <summary>
     /// Toggling control from the sharing window releases any held input first, so keys or buttons
     /// are not left stuck down.
@@ -433,7 +433,7 @@ internal sealed class MainWindow:Form
             if(recentSearch!=null&&!id.Contains(Data.NormalizeId(recentSearch.Text)))continue;
             var selected=id;var card=new MelvazaPanel{Size=new(listMode?Math.Max(220,recentCards.Width-28):210,listMode?68:105),Margin=new(6)};
             var idLabel=TextLabel(id,18,true);idLabel.RightToLeft=RightToLeft.No;idLabel.TextAlign=ContentAlignment.MiddleCenter;idLabel.Font=new("Segoe UI",18,FontStyle.Bold,GraphicsUnit.Pixel);idLabel.SetBounds(12,8,card.Width-24,32);card.Controls.Add(idLabel);
-            var connect=ActionButton("اتصال مجدد",()=>{target.Text=selected;Navigate(0);target.Focus();});connect.SetBounds(12,listMode?35:57,card.Width-24,28);card.Controls.Add(connect);
+            var reconnect=ActionButton("اتصال مجدد",()=>{target.Text=selected;Navigate(0);target.Focus();});reconnect.SetBounds(12,listMode?35:57,card.Width-24,28);card.Controls.Add(reconnect);
             recentCards.Controls.Add(card);
         }
         countLabel.Text=recentIds.Count.ToString()+" مورد";
