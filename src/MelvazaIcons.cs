@@ -3,7 +3,7 @@ using System.Drawing;
 
 namespace QuariRia {
     /// <summary>
-    /// Maps fixed icon names to glyphs in the Segoe UI symbol range and draws them scaled to a box.
+    /// Maps fixed icon names to glyphs of the bundled icon font and draws them scaled to a box.
     /// </summary>
     internal static class MelvazaIcons {
         /// <summary>
